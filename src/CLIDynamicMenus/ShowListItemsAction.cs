@@ -1,0 +1,39 @@
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
+using Panther.Server.Helpers;
+
+namespace Panther.Server.CLIDynamicMenus;
+
+public readonly struct ShowListItemsAction : ICLIAction
+{
+    public ListMenu Menu { get; }
+
+    public ShowListItemsAction(ListMenu menu)
+    {
+        Menu = menu;
+    }
+
+    public async ValueTask<ICLIResult> Invoke(
+        ChannelWriter<string> outputChannel,
+        string objectPath,
+        string payload,
+        ILogger logger)
+    {
+        foreach (var cliMenu in Menu.Children.Values)
+        {
+            if (!cliMenu.Existing && cliMenu.ShouldShow)
+            {
+                var value = cliMenu is CommandMenu ? "()" : " = " + cliMenu.Value;
+                await outputChannel.SendToClient($"{objectPath}.{cliMenu.Name}{value}\r\n", logger);
+            }
+        }
+        
+        if (!Menu.Existing)
+        {
+            return new DoneResult(payload);
+        }
+        
+        return new ForwardToClientResult(payload);
+    }
+}

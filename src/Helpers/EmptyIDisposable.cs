@@ -1,0 +1,11 @@
+using System;
+
+namespace Panther.Server.Helpers;
+
+public class EmptyIDisposable : IDisposable
+{
+    public void Dispose()
+    {
+        
+    }
+}
