@@ -262,7 +262,10 @@ namespace Panther.Server.CLIDynamicMenus
         QuadNumber, // like an floating but with 3 dots... as in 192.168.0.1 (no :0 port spec)
         Other,
         EOL,
-        End
+        End,
+        WhiteSpace, // Never emitted: spaces and tabs are skipped.
+        Name = Identifier,
+        CarriageReturnLineFeed = EOL
     }
 
     public static class TokenExtensions

@@ -4,6 +4,9 @@ using Microsoft.Extensions.Logging;
 
 namespace Panther.Server.CLIDynamicMenus
 {
+    /// <summary>
+    /// Operation on a menu; returns the result that will later be executed against the device service.
+    /// </summary>
     public interface ICLIAction
     {
         /// <summary>

@@ -5,6 +5,9 @@ namespace Panther.Server.CLIDynamicMenus;
 /// </summary>
 public interface IResetable
 {
+    /// <summary>
+    /// Writable, so whether a setting may be reset can be changed by callers.
+    /// </summary>
     public bool IsResetable { get; set; }
 
     public void ResetToDefault();
