@@ -797,11 +797,11 @@ public class DeviceService
     /// </summary>
     public async Task SnapshotDownload(ChannelWriter<byte[]> downloadChannel, IPAddress clientIpAddress, string cid, bool keepFiles)
     {
-        if (!IsLoggedIn) throw new UnauthorizedAccessException("You must be logged in.");
-        DebugSnapshotKeepFiles = keepFiles;
         var memoryStart = GC.GetTotalMemory(true) / 1024d / 1024d;
         try
         {
+            if (!IsLoggedIn) throw new UnauthorizedAccessException("You must be logged in.");
+            DebugSnapshotKeepFiles = keepFiles;
             Logger.LogInformation("{cid}{clientIpAddress} --------SD1 {memory} MB Requested to send snapshot file", cid, clientIpAddress, memoryStart);
             await AppendSnapshot(downloadChannel);
             await AppendMetadata(downloadChannel);
@@ -980,10 +980,10 @@ public class DeviceService
 
     public async Task SnapshotUploadResponse(ChannelWriter<byte[]> downloadChannel, IPAddress clientIpAddress, string cid)
     {
-        if (!IsLoggedIn) throw new UnauthorizedAccessException("You must be logged in.");
         var memoryStart = GC.GetTotalMemory(true) / 1024d / 1024d;
         try
         {
+            if (!IsLoggedIn) throw new UnauthorizedAccessException("You must be logged in.");
             Logger.LogInformation("{cid}{clientIpAddress} --------SD1 {memory} MB Requested to send snapshot upload response file", cid, clientIpAddress, memoryStart);
             await AppendSnapshotFile(SnapshotLoadResponseFilePath, downloadChannel);
         }
