@@ -106,8 +106,8 @@ public sealed class Client : IAsyncDisposable
         });
         if (messagePack) builder.AddMessagePackProtocol();
         Hub = builder.Build();
-        Hub.On("ConnectionAccepted", () => Accepted.TrySetResult());
-        Hub.On<int, string>("ConnectionRejected", (code, message) => Rejected.TrySetResult((code, message)));
+        Hub.On("ConnectionAccepted", () => { Accepted.TrySetResult(); });
+        Hub.On<int, string>("ConnectionRejected", (code, message) => { Rejected.TrySetResult((code, message)); });
         Hub.Closed += _ =>
         {
             Closed.TrySetResult();
