@@ -34,8 +34,9 @@ public class Startup
             app.UseDeveloperExceptionPage();
         }
 
+        // No origin is trusted, not even the null origin of a sandboxed frame or a local file.
         app.UseCors(builder =>
-            builder.WithOrigins("null")
+            builder.WithOrigins()
                 .AllowAnyHeader()
                 .AllowAnyMethod()
                 .AllowCredentials()

@@ -38,6 +38,11 @@ public class ServerTests
     public async Task Connect_AcceptsOneClientRejectsASecondAndFreesTheSlotOnDisconnect()
     {
         await using var rig = await Rig.StartAsync();
+        // A page in a sandboxed frame or a local file sends the null origin and must not be let in.
+        using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        using var negotiate = new HttpRequestMessage(HttpMethod.Post, rig.Url + "/sr/cli/negotiate?negotiateVersion=1") { Headers = { { "Origin", "null" } } };
+        Assert.False((await http.SendAsync(negotiate)).Headers.Contains("Access-Control-Allow-Origin"));
+
         var first = await rig.ConnectAsync();
         await first.Accepted.Task.WaitAsync(Rig.Timeout);
         Assert.Equal(WebSocketState.Open, rig.Service.Connection.State);
