@@ -27,9 +27,9 @@ public class Program
     public static IHostBuilder CreateHostBuilder(string[] args)
     {
         var configuration = new ConfigurationBuilder()
+            .AddJsonFile("appsettings.json")
             .AddEnvironmentVariables()
             .AddCommandLine(args)
-            .AddJsonFile("appsettings.json")
             .Build();
 
         return Host.CreateDefaultBuilder(args)
