@@ -20,6 +20,7 @@ public static class Extensions
             process.Start();
             message = $"{process.Id}:";
             if (!process.WaitForExit(5000)) {
+                process.Kill(true);
                 message += " Process did not exit";
                 return false;
             }
