@@ -428,9 +428,9 @@ public class DeviceService
         try
         {
             var mountWriteble = new MountWriteable(DataFolderPath, InternalLogger);
-            // clearFolder deletes the settings folder with all its contents before it is created
-            // again; only restore from backup uses it.
-            if (clearFolder && Directory.Exists(SettingsFolderPath)) Directory.Delete(SettingsFolderPath, true);
+            // clearFolder deletes the files of the settings folder but not its subfolders, where the
+            // backup may lie; only restore from backup uses it.
+            if (clearFolder && Directory.Exists(SettingsFolderPath)) foreach (var file in Directory.GetFiles(SettingsFolderPath)) File.Delete(file);
             Directory.CreateDirectory(SettingsFolderPath);
             if (autoDispose)
             {

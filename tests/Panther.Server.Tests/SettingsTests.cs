@@ -40,6 +40,26 @@ public class SettingsTests
     }
 
     [Fact]
+    public async Task RestoreBackup_FromABackupFolderInsideTheSettingsFolder_KeepsTheBackup()
+    {
+        await using var rig = await Rig.StartAsync();
+        await rig.StopServerAsync();
+        await rig.StartServerAsync("--Device:Storage:BackupPath=" + rig.PathOf("settings/Backup"));
+        await using var client = await rig.LoginAsync();
+        await client.ExchangeAsync("Marker1.X = 120");
+        await client.ExchangeAsync("System.SaveLiveConfig()");
+        await client.ExchangeAsync("System.BackupToSDCard()");
+        await client.ExchangeAsync("Marker1.X = 7");
+        await client.ExchangeAsync("System.SaveLiveConfig()");
+
+        Assert.Equal(
+            ["// Restore: File metadata copy: LiveConfigSettings.txt\r\n", "!Done System.RestoreBackup()\r\n"],
+            await client.ExchangeAsync("System.RestoreBackup()"));
+        Assert.Equal("Resources.Markers.Marker1.X = 120\r\n", File.ReadAllText(rig.PathOf("settings/LiveConfigSettings.txt")));
+        Assert.True(File.Exists(rig.PathOf("settings/Backup/LiveConfigSettings.txt")));
+    }
+
+    [Fact]
     public async Task SavedSettings_ComeBackAtTheNextLoginAfterARestart()
     {
         await using var rig = await Rig.StartAsync();
