@@ -913,13 +913,18 @@ public class DeviceService
                 // completes the reader.
                 if (!await reader.WaitToReadAsync()) break;
             }
+
+            // A last line without CR LF gets one, as the request parser expects.
+            if (_buffer.Count > 0) await ProcessLine(Encoding.UTF8.GetString(CollectionsMarshal.AsSpan(_buffer)) + "\r\n", fileWriter, channel.Writer);
         }
         catch (Exception ex)
         {
             Logger.LogWarning("{cid}{clientIpAddress} --------U1.5 Error uploading snapshot file: {HResult}", cid, clientIpAddress, ex.HResult);
+            throw;
         }
         finally
         {
+            _buffer.Clear();
             channel.Writer.Complete();
             Logger.LogInformation("{cid}{clientIpAddress} --------U2 Finished uploading snapshot file", cid, clientIpAddress);
         }
@@ -927,7 +932,7 @@ public class DeviceService
 
     /// <summary>
     /// _buffer is shared across calls, so a line split across chunks is finished by the next chunk.
-    /// Bytes after the last CR LF stay in the buffer when the upload ends.
+    /// Bytes after the last CR LF stay in the buffer until the upload ends.
     /// </summary>
     private async ValueTask ProcessReceivedBytes(byte[] receivedBytes, StreamWriter fileWriter, ChannelWriter<string> writer)
     {

@@ -18,7 +18,7 @@ public class SnapshotTests
         return Encoding.UTF8.GetString(bytes.ToArray());
     }
 
-    private static async Task UploadAsync(Client client, string text, bool keepFiles)
+    private static async Task UploadAsync(Client client, string text, bool keepFiles, Exception? abort = null)
     {
         var completed = new TaskCompletionSource();
         using var handler = client.Hub.On("SnapshotUploadCompletedV1", () => { completed.TrySetResult(); });
@@ -27,7 +27,7 @@ public class SnapshotTests
         // Chunks of 7 bytes split lines, which the server must join again.
         var bytes = Encoding.UTF8.GetBytes(text);
         for (var i = 0; i < bytes.Length; i += 7) await channel.Writer.WriteAsync(bytes[i..Math.Min(i + 7, bytes.Length)]);
-        channel.Writer.Complete();
+        channel.Writer.Complete(abort);
         await upload.WaitAsync(Rig.Timeout);
         await completed.Task.WaitAsync(Rig.Timeout);
     }
@@ -65,6 +65,18 @@ public class SnapshotTests
         await UploadAsync(client, Metadata + "Resources.Markers.Marker3.Canvas = Canvas2\r\nSlots.Slot1.Name = Cam\r\nMarker3.Alias = Door\r\n", true);
         Assert.Equal(Metadata + "Slots.Slot1.Name = Cam\r\n", File.ReadAllText(rig.PathOf("load.txt")));
         Assert.Equal("Marker3.Canvas = Canvas2\r\n", (await client.ExchangeAsync("Marker3.Canvas"))[0]);
+        Assert.Equal("Marker3.Alias = Door\r\n", (await client.ExchangeAsync("Marker3.Alias"))[0]);
+    }
+
+    [Fact]
+    public async Task SnapshotUpload_ThatIsAborted_FailsAndTheNextKeepsItsUnterminatedLastLine()
+    {
+        await using var rig = await Rig.StartAsync();
+        await using var client = await rig.LoginAsync();
+
+        await Assert.ThrowsAsync<HubException>(() => UploadAsync(client, "Slots.Slot1.Name = Cam\r\nSlots.Sl", true, new OperationCanceledException()));
+        await UploadAsync(client, "Device.Model = Loaded\r\nMarker3.Alias = Door", true);
+        Assert.Equal("Device.Model = Loaded\r\n", File.ReadAllText(rig.PathOf("load.txt")));
         Assert.Equal("Marker3.Alias = Door\r\n", (await client.ExchangeAsync("Marker3.Alias"))[0]);
     }
 
