@@ -288,7 +288,7 @@ public class DeviceService
         return await action.Invoke(OutputChannel, objectPath, payload, SendToClientLogger);
     }
 
-    public (ICLIAction? item1, string? item2) GetActionForDone(ref string payload)
+    public (ICLIAction? action, string? objectPath) GetActionForDone(ref string payload)
     {
         Logger.LogDebug("payload = {payload}", payload);
         var done = payload.AsSpan(6);
@@ -307,7 +307,7 @@ public class DeviceService
                 var (name, _) = DeviceServiceExtensions.ExtractNameInfo(ref done, start);
                 if (!parent.TryGetOrFail(name, out var child))
                 {
-                    return (item1: null, item2: null);
+                    return (action: null, objectPath: null);
                 }
 
                 parent = child;
@@ -319,7 +319,7 @@ public class DeviceService
 
         if (parent is null)
         {
-            return (item1: null, item2: null);
+            return (action: null, objectPath: null);
         }
 
         // previous stays at default when no name was read, so the slice then ends at position 0
@@ -350,7 +350,7 @@ public class DeviceService
         return (action, objectPath);
     }
 
-    public (ICLIAction? item1, string? item2) GetActionRequest(ref string payload)
+    public (ICLIAction? action, string? objectPath) GetActionRequest(ref string payload)
     {
         Logger.LogDebug("payload = {payload}", payload);
         var commandRequest = payload.AsSpan();
@@ -367,7 +367,7 @@ public class DeviceService
                 var (name, _) = DeviceServiceExtensions.ExtractNameInfo(ref commandRequest, start);
                 if (!parent.TryGetOrFail(name, out var child))
                 {
-                    return (item1: null, item2: null);
+                    return (action: null, objectPath: null);
                 }
 
                 parent = child;
@@ -381,7 +381,7 @@ public class DeviceService
         // through to it unchanged, whereas in the done path above they are still handled here.
         if (parent is null || parent.Existing)
         {
-            return (item1: null, item2: null);
+            return (action: null, objectPath: null);
         }
 
         var objectPath = commandRequest[first.Start..previous.End].ToString();
@@ -427,18 +427,18 @@ public class DeviceService
     {
         try
         {
-            var mountWriteble = new MountWriteable(DataFolderPath, InternalLogger);
+            var mountWriteable = new MountWriteable(DataFolderPath, InternalLogger);
             // clearFolder deletes the files of the settings folder but not its subfolders, where the
             // backup may lie; only restore from backup uses it.
             if (clearFolder && Directory.Exists(SettingsFolderPath)) foreach (var file in Directory.GetFiles(SettingsFolderPath)) File.Delete(file);
             Directory.CreateDirectory(SettingsFolderPath);
             if (autoDispose)
             {
-                mountWriteble.Dispose();
+                mountWriteable.Dispose();
             }
             else
             {
-                return mountWriteble;
+                return mountWriteable;
             }
         }
         catch (Exception e)
@@ -767,10 +767,10 @@ public class DeviceService
 
             while (true)
             {
-                var serialNumberLine = await Connection.ReadLineAsync(CancellationToken.None, "\r\n");
-                InternalLogger.LogInformation("{line}", serialNumberLine);
-                if (serialNumberLine.StartsWith($"!Done {message}") || serialNumberLine.StartsWith("!Failed")) break;
-                lines.Add(serialNumberLine);
+                var line = await Connection.ReadLineAsync(CancellationToken.None, "\r\n");
+                InternalLogger.LogInformation("{line}", line);
+                if (line.StartsWith($"!Done {message}") || line.StartsWith("!Failed")) break;
+                lines.Add(line);
             }
         }
         catch (Exception ex)
@@ -953,9 +953,9 @@ public class DeviceService
     private string? FastReadLine(List<byte> buffer)
     {
         var span = CollectionsMarshal.AsSpan(buffer);
-        var lfPos = span.IndexOf(_eol);
-        if (lfPos == -1) return null;
-        var endPos = lfPos + _eol.Length;
+        var eolPos = span.IndexOf(_eol);
+        if (eolPos == -1) return null;
+        var endPos = eolPos + _eol.Length;
         return Encoding.UTF8.GetString(span[..endPos]);
     }
 

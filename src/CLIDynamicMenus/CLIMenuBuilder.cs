@@ -328,9 +328,9 @@ namespace Panther.Server.CLIDynamicMenus
             BuildOutputMaps(output);
         }
 
-        void BuildOutputMaps(ListItemMenu slot)
+        void BuildOutputMaps(ListItemMenu output)
         {
-            var maps = slot.GetOrAddList("Maps", true);
+            var maps = output.GetOrAddList("Maps", true);
             // Every output gets Map1 up to the limit. For example, 2 slots with 4 outputs each at
             // 32 maps gives 256 map items.
             for (int i = 1; i <= MaxMapsPerOutput; i++)

@@ -14,9 +14,9 @@ public static class Extensions
         return outputChannel.WriteAsync(payload);
     }
     
-    public static bool TryRun(this Process process,ProcessStartInfo StartInfo,int successExitCode,out string message) {
+    public static bool TryRun(this Process process,ProcessStartInfo startInfo,int successExitCode,out string message) {
         try {
-            process.StartInfo = StartInfo;
+            process.StartInfo = startInfo;
             process.Start();
             message = $"{process.Id}:";
             if (!process.WaitForExit(5000)) {
@@ -37,7 +37,7 @@ public static class Extensions
         }
     }
     
-    public static bool TryRunWithRetires(this Process process, string command,string args,int successExitCode,out string message,ILogger logger)
+    public static bool TryRunWithRetries(this Process process, string command,string args,int successExitCode,out string message,ILogger logger)
     {
         ProcessStartInfo startInfo = new ProcessStartInfo() {
             FileName = command, Arguments = args, RedirectStandardOutput = true,
@@ -57,7 +57,7 @@ public static class Extensions
             catch (Exception e) {
                 logger.LogError(e,"Failed to run process");
             }
-            logger.LogWarning("Attempt {tries}/{retries} to run '{comamnd} {args}' failed",tries, retries, command, args);
+            logger.LogWarning("Attempt {tries}/{retries} to run '{command} {args}' failed",tries, retries, command, args);
 
         }
         return false;

@@ -12,7 +12,7 @@ public class MountWriteable : IDisposable
         Logger = logger;
         if (OperatingSystem.IsWindows()) return;
         logger.LogInformation("Remounting '{path}' as writeable", mountPath);
-        if( !new System.Diagnostics.Process().TryRunWithRetires("mount", $"{QuotedMountPath()} -o remount,rw", 0,
+        if( !new System.Diagnostics.Process().TryRunWithRetries("mount", $"{QuotedMountPath()} -o remount,rw", 0,
             out string message, logger))
                 throw new InvalidOperationException($"Failed to remount '{MountPath}' as writeable: {message}");
     }
@@ -20,7 +20,7 @@ public class MountWriteable : IDisposable
     public void Dispose() {
         if (OperatingSystem.IsWindows()) return;
         Logger.LogInformation("Remounting '{path}' as read-only", MountPath);
-        if(!new System.Diagnostics.Process().TryRunWithRetires("mount", $"{QuotedMountPath()} -o remount,ro", 0,out string message, Logger))
+        if(!new System.Diagnostics.Process().TryRunWithRetries("mount", $"{QuotedMountPath()} -o remount,ro", 0,out string message, Logger))
             throw new InvalidOperationException($"Failed to remount '{MountPath}' as read-only: {message}");
     }
 
