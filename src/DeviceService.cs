@@ -300,9 +300,9 @@ public class DeviceService
 
         // Walks the dotted path one name at a time through the menu tree; the first unknown name
         // means the line is not one of this server's menus, and the caller forwards it unchanged.
-        while (start.TokenType is Dot or Name)
+        while (start.TokenType is Dot or Identifier)
         {
-            if (start.TokenType is Name)
+            if (start.TokenType is Identifier)
             {
                 var (name, _) = DeviceServiceExtensions.ExtractNameInfo(ref done, start);
                 if (!parent.TryGetOrFail(name, out var child))
@@ -329,7 +329,7 @@ public class DeviceService
         // A done reply followed by whitespace or end of line is answered with the menu's contents;
         // an open bracket marks a command result. Any other token leaves action null, so the reply
         // is forwarded as is.
-        var hasValue = start.TokenType is WhiteSpace or CarriageReturnLineFeed;
+        var hasValue = start.TokenType is WhiteSpace or EOL;
         ICLIAction? action = hasValue switch
         {
             true => parent switch
@@ -360,9 +360,9 @@ public class DeviceService
         var start = first;
         Token previous = default;
 
-        while (start.TokenType is Dot or Name)
+        while (start.TokenType is Dot or Identifier)
         {
-            if (start.TokenType is Name)
+            if (start.TokenType is Identifier)
             {
                 var (name, _) = DeviceServiceExtensions.ExtractNameInfo(ref commandRequest, start);
                 if (!parent.TryGetOrFail(name, out var child))
@@ -389,7 +389,7 @@ public class DeviceService
         // assignment is only accepted on a property menu, whose value is the token after "=".
         ICLIAction? action = start.TokenType switch
         {
-            WhiteSpace or CarriageReturnLineFeed => parent switch
+            WhiteSpace or EOL => parent switch
             {
                 GroupMenuItem gmi => new ShowGroupItemsAction(gmi),
                 ListMenu lm => new ShowListItemsAction(lm),

@@ -263,9 +263,7 @@ namespace Panther.Server.CLIDynamicMenus
         Other,
         EOL,
         End,
-        WhiteSpace, // Never emitted: spaces and tabs are skipped.
-        Name = Identifier,
-        CarriageReturnLineFeed = EOL
+        WhiteSpace // Never emitted: spaces and tabs are skipped.
     }
 
     public static class TokenExtensions
