@@ -31,7 +31,7 @@ public class DeviceService
     public bool IsLoggedIn { get; private set; }
     public bool ShouldForwardToClient { get; private set; } = true;
     public DeviceContext DeviceContext { get; private set; } = new DeviceContext();
-    private readonly CLIDynamicMenus.GroupMenuItem _root = new("root", null, true);
+    private readonly GroupMenuItem _root = new("root", null, true);
     public string Host { get; }
     public IWebHostEnvironment HostEnvironment { get; }
     private bool _hasSetupCompleted;
@@ -746,7 +746,7 @@ public class DeviceService
             DeviceContext.SerialNumber = serialNumber;
             if (OperatingSystem.IsWindows())
             {
-                SettingsFolderPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Panther.Server", DeviceContext.SerialNumber);
+                SettingsFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Panther.Server", DeviceContext.SerialNumber);
                 BackupFolderPath = Path.Combine(SettingsFolderPath, "Backup");
             }
         }
@@ -965,8 +965,7 @@ public class DeviceService
     /// </summary>
     public async ValueTask ProcessLine(string line, StreamWriter fileWriter, ChannelWriter<string> writer)
     {
-        var loaded = await TryLoadProperty(writer, line);
-        if (loaded)
+        if (await TryLoadProperty(writer, line))
         {
             return;
         }

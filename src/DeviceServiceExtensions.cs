@@ -67,9 +67,7 @@ namespace Panther.Server
 
          // The slice runs from the first token to one character short of the EOL token's End, so
          // the rest of the line comes back as one string, inner spaces included.
-         var result = ct.InputSpan.Slice(tk.Start, tk2.End - 1 - tk.Start).ToString();
-
-         return result;
+         return ct.InputSpan.Slice(tk.Start, tk2.End - 1 - tk.Start).ToString();
 
       }
 
@@ -83,10 +81,7 @@ namespace Panther.Server
 
          foreach (var r in responses)
          {
-            string property = string.Empty;
-            string v = string.Empty;
-
-            if (r.TryExtractPropertyValue(out property, out v, usePropertyFullPath))
+            if (r.TryExtractPropertyValue(out var property, out var v, usePropertyFullPath))
             {
                if (property == propertyName)
                {

@@ -173,7 +173,7 @@ namespace Panther.Server.CLIDynamicMenus
 
         async Task ReadMaxMapsPerOutput()
         {
-            var resultMaps = (await _deviceService.SendMessageAsync("System.Constraints.MaxMapsPerOutput"));
+            var resultMaps = await _deviceService.SendMessageAsync("System.Constraints.MaxMapsPerOutput");
 
             if (resultMaps.TryGetValue("MaxMapsPerOutput", out var maxMapsString, true))
             {

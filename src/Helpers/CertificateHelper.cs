@@ -15,14 +15,12 @@ public static class CertificateHelper
             var cert = X509Certificate2.CreateFromPemFile(configuration["Device:HTTPSCert"] ?? "",
                 configuration["Device:HTTPSKey"] ?? "");
 
-           var data= cert.Export(X509ContentType.Pfx);
-
             cert = new X509Certificate2(cert.Export(X509ContentType.Pfx));
 
             return cert;
         }
 
-        var distinguishedName = new X500DistinguishedName($"C=GB,O=pelbeTo,OU=DEV");
+        var distinguishedName = new X500DistinguishedName("C=GB,O=pelbeTo,OU=DEV");
         using var rsa = RSA.Create(2048);
         
         var request = new CertificateRequest(
@@ -40,7 +38,7 @@ public static class CertificateHelper
                 critical: false));
         var certificate = request.CreateSelfSigned(
             new DateTimeOffset(DateTime.UtcNow.AddDays(-1)),
-            new DateTimeOffset(DateTime.UtcNow.AddDays((3650)))
+            new DateTimeOffset(DateTime.UtcNow.AddDays(3650))
         );
 
         return new X509Certificate2(certificate.Export(X509ContentType.Pfx));

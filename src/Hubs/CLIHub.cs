@@ -46,7 +46,7 @@ public class CLIHub : Hub
 
         Logger.LogInformation("{cid}{clientIpAddress} ++++++++C1 Requested connection from client", cid, clientIpAddress);
 
-        var locked = await DeviceService.ConnectOneAtATimeLocker!.WaitAsync(DeviceService.ConnectOneAtATimeTimeout);
+        var locked = await DeviceService.ConnectOneAtATimeLocker.WaitAsync(DeviceService.ConnectOneAtATimeTimeout);
         if (locked)
         {
             try
@@ -69,7 +69,7 @@ public class CLIHub : Hub
             }
             finally
             {
-                DeviceService.ConnectOneAtATimeLocker?.Release();
+                DeviceService.ConnectOneAtATimeLocker.Release();
             }
         }
         else
@@ -85,7 +85,7 @@ public class CLIHub : Hub
         var cid = GetLogPrefix();
 
         Logger.LogInformation("{cid}{clientIpAddress} --------D1 Requested disconnection from client", cid, clientIpAddress);
-        var locked = await DeviceService.ConnectOneAtATimeLocker!.WaitAsync(DeviceService.ConnectOneAtATimeTimeout);
+        var locked = await DeviceService.ConnectOneAtATimeLocker.WaitAsync(DeviceService.ConnectOneAtATimeTimeout);
 
         if (!locked)
         {
@@ -102,7 +102,7 @@ public class CLIHub : Hub
         {
             if (locked)
             {
-                DeviceService.ConnectOneAtATimeLocker?.Release();
+                DeviceService.ConnectOneAtATimeLocker.Release();
             }
         }
     }
