@@ -15,9 +15,7 @@ public static class CertificateHelper
             var cert = X509Certificate2.CreateFromPemFile(configuration["Device:HTTPSCert"] ?? "",
                 configuration["Device:HTTPSKey"] ?? "");
 
-            cert = new X509Certificate2(cert.Export(X509ContentType.Pfx));
-
-            return cert;
+            return new X509Certificate2(cert.Export(X509ContentType.Pfx));
         }
 
         var distinguishedName = new X500DistinguishedName("C=GB,O=pelbeTo,OU=DEV");
